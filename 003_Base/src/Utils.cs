@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 
 namespace Base {
@@ -10,7 +11,7 @@ namespace Base {
 			for (int line = 0; line < count; line += 16) {
 				if (line > 0) sb.Append( '\n' );
 				sb.Append( line.ToString( "x8" ) ).Append( ':' );
-				int n = System.Math.Min( 16, count - line );
+				int n = Math.Min( 16, count - line );
 				for (int i = 0; i < 16; ++i) {
 					if (i % 2 == 0) sb.Append( ' ' );
 					sb.Append( i < n ? buf[offset + line + i].ToString( "x2" ) : "  " );
