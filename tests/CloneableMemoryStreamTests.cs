@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Text;
 using Eldelin;
@@ -20,6 +19,6 @@ public class CloneableMemoryStreamTests {
 		Assert.Equal( 0, stream.Read( buf, 0, 10 ) );
 		Assert.Equal( 2, clone.Position );
 
-		Assert.Throws<ArgumentException>( () => stream.Seek( 0, SeekOrigin.End ) );
+		Assert.Equal( 6, stream.Seek( 0, SeekOrigin.End ) );
 	}
 }

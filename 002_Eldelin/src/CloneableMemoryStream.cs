@@ -30,8 +30,8 @@ namespace Eldelin {
 				case SeekOrigin.Current: npos = _position + offset; break;
 				default: throw new ArgumentException();
 			}
-			// Seeking exactly to Length is rejected, so an empty array accepts no seek at all.
-			if (npos < 0 || npos >= Length) throw new ArgumentException();
+			// Seeking exactly to Length is allowed: a read there returns 0.
+			if (npos < 0 || npos > Length) throw new ArgumentException();
 			return _position = npos;
 		}
 		public override void SetLength( long value ) { throw new InvalidOperationException(); }

@@ -159,6 +159,7 @@ namespace Eldelin
 						}
 						catch(Exception x)
 						{
+							if (null != sock) sock.Close();
 							sock = null;
 							Log.WriteWarning(
 								"couldn't bind to iface {0}:{1}, _ep address: {2}, message: {3}",
@@ -216,6 +217,7 @@ namespace Eldelin
 						}
 						catch(Exception x)
 						{
+							if (null != sock) sock.Close();
 							sock = null;
 							Log.WriteWarning(
 								"couldn't bind to iface {0}:{1}, message: {2}",

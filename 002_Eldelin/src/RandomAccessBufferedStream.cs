@@ -21,6 +21,7 @@ namespace Eldelin {
 			try {
 				_backing.Close();
 				foreach (var t in _blocks) t.Buffer.Release();
+				_blocks.Clear();
 			}
 			finally {
 				base.Close();
@@ -84,13 +85,15 @@ namespace Eldelin {
 			if (_backingposition != blockoffset)
 				_backingposition = _backing.Seek( blockoffset, SeekOrigin.Begin );
 			var block = new Block { Offset = blockoffset, Buffer = ByteBuffer.Get( _blocksize, false ) };
-			var nbytes = _backing.Read( block.Buffer.Data, 0, _blocksize );
+			// Reads until the block is full or the backing stream ends, as one Read may return less.
+			var nbytes = _backing.ReadAtLeast( block.Buffer.Data.AsSpan( 0, _blocksize ), _blocksize, false );
 			// A read of 0 bytes means the backing stream ended early; nothing is cached.
-			if (nbytes == 0) return null;
+			if (nbytes == 0) { block.Buffer.Release(); return null; }
 			block.Length = nbytes;
 
 			// When the cache is full, the least recently used block at the end is dropped.
 			if (_blocks.Count == _nblocks) {
+				_blocks[_blocks.Count - 1].Buffer.Release();
 				_blocks.RemoveAt( _blocks.Count - 1 );
 			}
 			_blocks.Insert(0,block);
