@@ -67,8 +67,7 @@ namespace Eldelin
 				{
 					if (!_networkadapters.ContainsKey(ip))
 					{
-						int? index = null;
-						_networkadapters[ip] = new NetworkAdapter { Address = ip, Index = index };
+						_networkadapters[ip] = new NetworkAdapter { Address = ip, Index = null };
 					}
 				}
 
@@ -121,13 +120,13 @@ namespace Eldelin
 				}
 
 				var use_old_close = Bits.Get("zalsabex.broker.core.multicastsocketreceiver.close_old_sockets").GetBool(true);
-				var use_new_logic_1 = Bits.Get("zalsabex.broker.core.multicastsocketreceiver.use_sequence_numbers_for_readloops").GetBool(true);
+				var use_sequence_numbers = Bits.Get("zalsabex.broker.core.multicastsocketreceiver.use_sequence_numbers_for_readloops").GetBool(true);
 				var always_recreate_sockets = Bits.Get("zalsabex.broker.core.multicastsocketreceiver.always_recreate_sockets").GetBool(false);
 
 				// make sure all network adapters have what they need
 				foreach(var na in _networkadapters.Values)
 				{
-					if (((null == na.RecvSocket)) || always_recreate_sockets)
+					if ((null == na.RecvSocket) || always_recreate_sockets)
 					{
 						Socket sock = null;
 						try
@@ -135,7 +134,7 @@ namespace Eldelin
 							sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 							// Binds the group port on any address, and joins the group on this
 							// adapter's address below.
-							IPEndPoint ep = new IPEndPoint(IPAddress.Any, (int)_ep.Port);
+							IPEndPoint ep = new IPEndPoint(IPAddress.Any, _ep.Port);
 
 							try
 							{
@@ -180,7 +179,7 @@ namespace Eldelin
 							if (null != oldsock) oldsock.Close();
 						}
 					}
-					if (((null == na.SendSocket)) || always_recreate_sockets)
+					if ((null == na.SendSocket) || always_recreate_sockets)
 					{
 						Socket sock = null;
 						try
@@ -240,7 +239,7 @@ namespace Eldelin
 					if ((null != na.RecvSocket) || (null != na.SendSocket))
 					{
 						// increment sequence number so that old readloops terminate
-						if (use_new_logic_1) na.AddedSeq++;
+						if (use_sequence_numbers) na.AddedSeq++;
 						OnAdded(na);
 					}
 				}
