@@ -156,10 +156,7 @@ namespace Eldelin
 					lock(_lock)
 					{
 						// abort if port changed
-						lock(_lock)
-						{
-							if (_isdisposed || (!na.IsActive) || (seq != na.AddedSeq)) break;
-						}
+						if (_isdisposed || (!na.IsActive) || (seq != na.AddedSeq)) break;
 
 						var recvd = result.ReceivedBytes;
 						var remoteep = result.RemoteEndPoint;
